@@ -1,0 +1,34 @@
+using System.Collections.Specialized;
+using System.Windows;
+using System.Windows.Controls;
+namespace PrivoRix.AdminUi.Views;
+
+/// <summary>
+/// Rolagem acompanhando a conversa.
+/// </summary>
+public partial class SupportView : System.Windows.Controls.UserControl
+{
+    public SupportView()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, e) =>
+        {
+            // Subscribes only to the new view model and never detaches, so an old one keeps
+            // raising into this view.
+            if (e.NewValue is AdminViewModel vm)
+            {
+                ((INotifyCollectionChanged)vm.SupportLines).CollectionChanged += (_, _) =>
+                {
+                    // Follows new lines only if the user is within 80 pixels of the bottom,
+                    // leaving a reader scrolled further up in place; a cleared list always
+                    // scrolls.
+                    if (Thread.ScrollableHeight - Thread.VerticalOffset < 80 || vm.SupportLines.Count == 0)
+                    {
+                        // Deferred so the scroll runs after layout has measured the new line.
+                        Dispatcher.BeginInvoke((System.Action)Thread.ScrollToEnd);
+                    }
+                };
+            }
+        };
+    }
+}
