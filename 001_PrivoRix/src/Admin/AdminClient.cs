@@ -41,23 +41,23 @@ public sealed class AdminClient
     /// </summary>
     private const int MaxBody = 4 * 1024 * 1024;
 
-    public Task<ShieldResponse<AgentSession>> ExchangeAsync(string code, string verifier, CancellationToken ct)
+    public Task<ShieldResponse<AgentSession>> ExchangeAsync(string code, string verifier, CancellationToken ct = default)
         => SendAsync<AgentSession>(HttpMethod.Post, "v1/auth/agent/token", new { code, verifier }, ct, true);
 
-    public Task<ShieldResponse<Me>> MeAsync(CancellationToken ct)
+    public Task<ShieldResponse<Me>> MeAsync(CancellationToken ct = default)
         => SendAsync<Me>(HttpMethod.Get, "v1/me", null, ct);
 
-    public Task<ShieldResponse<List<GuildCard>>> GuildsAsync(CancellationToken ct)
+    public Task<ShieldResponse<List<GuildCard>>> GuildsAsync(CancellationToken ct = default)
         => SendAsync<List<GuildCard>>(HttpMethod.Get, "v1/guilds", null, ct);
 
-    public Task<ShieldResponse<Server>> ServerAsync(string guildId, CancellationToken ct)
+    public Task<ShieldResponse<Server>> ServerAsync(string guildId, CancellationToken ct = default)
         => SendAsync<Server>(HttpMethod.Get, "v1/guilds/" + guildId, null, ct);
 
-    public Task<ShieldResponse<List<RoleOption>>> RolesAsync(string guildId, CancellationToken ct)
+    public Task<ShieldResponse<List<RoleOption>>> RolesAsync(string guildId, CancellationToken ct = default)
         => SendAsync<List<RoleOption>>(HttpMethod.Get, "v1/guilds/" + guildId + "/roles", null, ct);
 
     public Task<ShieldResponse<VerificationPage>> VerificationsAsync(string guildId, string? outcome,
-        string? search, int page, bool byMember, bool oldestFirst, CancellationToken ct)
+        string? search, int page, bool byMember, bool oldestFirst, CancellationToken ct = default)
     {
         // Page size is fixed at 25. Only the search text is escaped, so outcome and guildId are
         // inserted as given.
@@ -71,42 +71,42 @@ public sealed class AdminClient
     }
 
     public Task<ShieldResponse<Verification>> DecideAsync(string guildId, Guid verificationId, bool approve,
-        CancellationToken ct)
+        CancellationToken ct = default)
         => SendAsync<Verification>(HttpMethod.Post,
             $"v1/guilds/{guildId}/verifications/{verificationId}/decide", new { approve }, ct);
 
     /// <summary>
     /// Bans are paged 50 at a time, unlike verifications, which use 25.
     /// </summary>
-    public Task<ShieldResponse<BanPage>> BansAsync(string guildId, int page, CancellationToken ct)
+    public Task<ShieldResponse<BanPage>> BansAsync(string guildId, int page, CancellationToken ct = default)
         => SendAsync<BanPage>(HttpMethod.Get, $"v1/guilds/{guildId}/bans?page={page}&pageSize=50", null, ct);
 
-    public Task<ShieldResponse<bool>> SyncBansAsync(string guildId, CancellationToken ct)
+    public Task<ShieldResponse<bool>> SyncBansAsync(string guildId, CancellationToken ct = default)
         => SendAsync<bool>(HttpMethod.Post, "v1/guilds/" + guildId + "/bans/sync", null, ct);
 
-    public Task<ShieldResponse<SupportPending>> SupportPendingAsync(CancellationToken ct)
+    public Task<ShieldResponse<SupportPending>> SupportPendingAsync(CancellationToken ct = default)
         => SendAsync<SupportPending>(HttpMethod.Get, "v1/support/pending", null, ct);
 
-    public Task<ShieldResponse<List<SupportInboxItem>>> SupportInboxAsync(CancellationToken ct)
+    public Task<ShieldResponse<List<SupportInboxItem>>> SupportInboxAsync(CancellationToken ct = default)
         => SendAsync<List<SupportInboxItem>>(HttpMethod.Get, "v1/support/inbox", null, ct);
 
-    public Task<ShieldResponse<SupportConversationView>> SupportConversationAsync(Guid id, CancellationToken ct)
+    public Task<ShieldResponse<SupportConversationView>> SupportConversationAsync(Guid id, CancellationToken ct = default)
         => SendAsync<SupportConversationView>(HttpMethod.Get, $"v1/support/inbox/{id}", null, ct);
 
-    public Task<ShieldResponse<SupportConversationView>> SupportReplyAsync(Guid id, string text, CancellationToken ct)
+    public Task<ShieldResponse<SupportConversationView>> SupportReplyAsync(Guid id, string text, CancellationToken ct = default)
         => SendAsync<SupportConversationView>(HttpMethod.Post, $"v1/support/inbox/{id}/messages", new { text }, ct);
 
-    public Task<ShieldResponse<SupportConversationView>> SupportCloseAsync(Guid id, CancellationToken ct)
+    public Task<ShieldResponse<SupportConversationView>> SupportCloseAsync(Guid id, CancellationToken ct = default)
         => SendAsync<SupportConversationView>(HttpMethod.Post, $"v1/support/inbox/{id}/close", null, ct);
 
-    public Task<ShieldResponse<Server>> UpdateAsync(string guildId, object patch, CancellationToken ct)
+    public Task<ShieldResponse<Server>> UpdateAsync(string guildId, object patch, CancellationToken ct = default)
         => SendAsync<Server>(HttpMethod.Patch, "v1/guilds/" + guildId, patch, ct);
 
     /// <summary>
     /// The token to revoke is passed in explicitly instead of read from Token, and SessionLost is
     /// never raised here.
     /// </summary>
-    public async Task<bool> RevokeAsync(string token, CancellationToken ct)
+    public async Task<bool> RevokeAsync(string token, CancellationToken ct = default)
     {
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(Timeout);

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using PrivoRix.Checks;
-using PrivoRix.Db;
 
 namespace PrivoRix.Admin;
 
