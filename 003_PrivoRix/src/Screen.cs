@@ -11,8 +11,8 @@ public enum Screen
     /// </summary>
     Home,
     Loading,
-    Ask,
-    Sending,
-    Done,
+    Request,
+    Working,
+    Success,
     Failed,
 }

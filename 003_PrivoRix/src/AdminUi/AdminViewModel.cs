@@ -359,7 +359,7 @@ public sealed partial class AdminViewModel : ObservableObject
         var gen = _generation; // a troca de servidor vira outro; o que volta depois é deixado de lado
         // Só uma página de cada vez: a resposta fora de ordem colocaria linhas repetidas na lista.
         var request = ++_historyRequest;
-        if (reset) HistoryState.Start(keepCount: !HistoryState.Loaded); // nada some antes de a nova busca aparecer
+        if (reset) HistoryState.Start(reset: !HistoryState.Loaded); // nada some antes de a nova busca aparecer
         else HistoryLoadingMore = true;
         // Nova pesquisa começa da primeira página; o botão "Mais" segue a pesquisa já feita.
         var page = reset ? 1 : _historyPage + 1;
@@ -669,9 +669,9 @@ public sealed partial class AdminViewModel : ObservableObject
     {
         // Start is used to reset each state, then Loading is turned off, so no spinner shows until
         // a tab loads.
-        ReviewState.Start(keepCount: true); ReviewState.Loading = false;
-        HistoryState.Start(keepCount: true); HistoryState.Loading = false;
-        BansState.Start(keepCount: true); BansState.Loading = false;
+        ReviewState.Start(reset: true); ReviewState.Loading = false;
+        HistoryState.Start(reset: true); HistoryState.Loading = false;
+        BansState.Start(reset: true); BansState.Loading = false;
         Review.Clear(); History.Clear(); Bans.Clear();
         ReviewHasNews = false;
     }

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using PrivoRix.Core;
 using Zaldatec.Desktop.Design.Controls;
 
 namespace PrivoRix.AdminUi;

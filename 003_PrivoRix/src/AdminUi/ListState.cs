@@ -42,7 +42,7 @@ public sealed partial class ListState : ObservableObject
     /// <summary>
     /// reset is true for a filter change and false for a plain refresh.
     /// </summary>
-    public void Start(bool reset)
+    public void Start(bool reset = false)
     {
         // A filter change throws the old rows out immediately; a plain
         // refresh keeps them, because a blank list for the second a

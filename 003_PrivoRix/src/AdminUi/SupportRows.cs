@@ -1,4 +1,3 @@
-using PrivoRix.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace PrivoRix.AdminUi;
