@@ -1,7 +1,5 @@
 using System.ComponentModel;
-using System.Globalization;
 using System.Windows;
-using System.Windows.Data;
 using PrivoRix.Windows;
 using Zaldatec.Desktop.Design.Controls;
 
@@ -42,13 +40,4 @@ public partial class MainWindow : ZaldatecWindow
         Hide();
         HiddenToTray?.Invoke();
     }
-}
-
-/// <summary>Visível só na tela que o parâmetro nomeia.</summary>
-public sealed class ScreenVisibility : IValueConverter
-{
-    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        value?.ToString() == parameter as string ? Visibility.Visible : Visibility.Collapsed;
-
-    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => Binding.DoNothing;
 }

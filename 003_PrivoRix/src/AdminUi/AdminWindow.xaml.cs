@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using PrivoRix.Windows;
 using Zaldatec.Desktop.Design.Controls;
 
 namespace PrivoRix.AdminUi;
@@ -16,6 +17,7 @@ public partial class AdminWindow : ZaldatecWindow
     {
         InitializeComponent();
         DataContext = model;
+        SystemTheme.Apply(this);
         WindowEffects.ApplyZaldatecFrame(this);
         model.Toast += ShowToast;
         model.PropertyChanged += OnModelChanged;
@@ -62,9 +64,9 @@ public partial class AdminWindow : ZaldatecWindow
         // Captured before restyling so closing the dialog can hand focus back.
         _focusBefore = Keyboard.FocusedElement;
         var danger = Model.ConfirmDanger;
-        ConfirmIcon.Background = (Brush)FindResource(danger ? "R.ErrSoft" : "R.AccentSoft");
+        ConfirmIcon.Background = (Brush)FindResource(danger ? "P.ErrSoft" : "P.AccentSoft");
         ConfirmGlyph.Geometry = (Geometry)FindResource(danger ? "I.Alert" : "I.Info");
-        ConfirmGlyph.Foreground = (Brush)FindResource(danger ? "Err" : "Accent");
+        ConfirmGlyph.Foreground = (Brush)FindResource(danger ? "P.Err" : "P.Accent");
         ConfirmOk.Style = (Style)FindResource(danger ? "Button.Danger" : "R.Button.Primary");
         // Deferred so focus lands after the overlay becomes visible; risky actions focus Cancel so
         // Enter does not confirm them.

@@ -98,7 +98,7 @@ public static class Segments
             {
                 Width = 4,
                 Height = 4,
-                Fill = (Brush)border.FindResource("Accent"),
+                Fill = (Brush)border.FindResource("P.Accent"),
                 Opacity = 0,
                 VerticalAlignment = VerticalAlignment.Bottom,
                 HorizontalAlignment = HorizontalAlignment.Left,
