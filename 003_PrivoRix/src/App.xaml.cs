@@ -66,15 +66,19 @@ public partial class App : Application
         Zaldatec.Desktop.Design.Controls.RemoteImage.Http = http;
         Zaldatec.Desktop.Design.Controls.RemoteImage.Allowed = uri =>
             uri.Scheme == Uri.UriSchemeHttps && uri.Host == "cdn.discordapp.com";
+        // PRIVORIX_SHIELD points the app at a Zaldatec Shield on this computer (the stand-in in
+        // stubs/): the panel, the site and the agent routes go there, and device links may name it.
+        var local = Uri.TryCreate(Environment.GetEnvironmentVariable("PRIVORIX_SHIELD"), UriKind.Absolute, out var shield)
+            && shield.IsLoopback ? shield : null;
         var model = new MainViewModel(new HttpShieldClient(http), new WmiDeviceFingerprintReader(),
             new ConfirmationHistory(AppPaths.History), tpmFactory: () => new WindowsTpm())
-        { JustInstalled = _firstRun };
+        { JustInstalled = _firstRun, AllowLocal = local is not null };
         var window = new MainWindow(model);
         MainWindow = window;
         _window = window;
         _model = model;
-        var admin = new AdminUi.AdminViewModel(new Admin.AdminClient(http, Admin.AdminClient.DefaultApi),
-            "https://shield.example");
+        var admin = new AdminUi.AdminViewModel(new Admin.AdminClient(http, local ?? Admin.AdminClient.DefaultApi),
+            local?.GetLeftPart(UriPartial.Authority) ?? "https://shield.example");
         _admin = admin;
         admin.GuildsLoaded += OnGuildsLoaded;
         admin.SignedInChanged += () =>

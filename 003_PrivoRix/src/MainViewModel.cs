@@ -30,6 +30,9 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Recém-instalado: a tela inicial dá as boas-vindas.</summary>
     public bool JustInstalled { get; init; }
 
+    /// <summary>Links may name a plain-http Shield on this computer, for local development.</summary>
+    public bool AllowLocal { get; init; }
+
     [ObservableProperty] public partial Screen Screen { get; set; }
 
     [ObservableProperty] public partial string ServerName { get; set; } = "";
@@ -66,7 +69,7 @@ public sealed partial class MainViewModel : ObservableObject
     public async Task OpenAsync(string text)
     {
         var ct = Restart();
-        if (ShieldLink.Parse(text) is not { } link)
+        if (ShieldLink.Parse(text, AllowLocal) is not { } link)
         {
             Fail("Este link não é um pedido válido do Zaldatec Shield. Volte ao navegador e tente de novo.");
             return;
