@@ -594,7 +594,7 @@ public sealed partial class AdminViewModel : ObservableObject
     private async Task SelectAsync(GuildRow? row)
     {
         // The previous server's calls are cancelled and the generation moves on, so late answers
-        // from them are ignored.
+        // from them are ignored and a cancelled load ends quietly.
         _load.Cancel();
         _load = new CancellationTokenSource();
         var ct = _load.Token;
@@ -612,7 +612,9 @@ public sealed partial class AdminViewModel : ObservableObject
         }
         ServerLoading = true;
         Error = null;
-        var server = await _client.ServerAsync(row.Id, ct); // a visão geral de um servidor: regras e cargos
+        ShieldResponse<Server> server;
+        try { server = await _client.ServerAsync(row.Id, ct); } // a visão geral de um servidor: regras e cargos
+        catch (OperationCanceledException) { return; }
         if (gen != _generation) return;
         ServerLoading = false;
         if (server.Value is not { } info) { Error = server.Error; return; }
