@@ -643,6 +643,8 @@ public sealed partial class AdminViewModel : ObservableObject
         // A call coming straight from the start screen may find the list empty, so it loads first.
         // Tab is set before SelectAsync so the review list is what loads. An unknown id changes
         // the tab but selects nothing.
+        // Support is left first, as OpenSupportAsync leaves the server, so only one page shows.
+        LeaveSupport();
         if (Guilds.Count == 0) await RefreshAsync();
         Tab = AdminTab.Review;
         if (Guilds.FirstOrDefault(g => g.Id == guildId) is { } g) await SelectAsync(g);
