@@ -54,7 +54,7 @@ public static class WindowEffects
                 // the backdrop to show.
                 target.BackgroundColor = System.Windows.Media.Colors.Transparent;
             }
-            Dwm.ApplyBackdrop(nativeHandle, DwmBackdrop.TransientWindow);
+            Dwm.ApplyBackdrop(nativeHandle, DwmBackdrop.MainWindow);
         }
         if (handle != 0)
         {

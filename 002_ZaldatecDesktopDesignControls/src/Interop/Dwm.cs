@@ -5,8 +5,8 @@ namespace Zaldatec.Desktop.Design.Interop;
 /// <summary>The system backdrop types that DWMWA_SYSTEMBACKDROP_TYPE takes.</summary>
 public enum DwmBackdrop
 {
-    /// <summary>The acrylic backdrop of transient windows (DWMSBT_TRANSIENTWINDOW).</summary>
-    TransientWindow = 3,
+    /// <summary>The Mica backdrop of long-lived main windows (DWMSBT_MAINWINDOW).</summary>
+    MainWindow = 2,
 }
 
 /// <summary>
