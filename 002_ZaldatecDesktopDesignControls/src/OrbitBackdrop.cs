@@ -125,9 +125,9 @@ public sealed class OrbitBackdrop : FrameworkElement
             var p = Polar(Pins[i], Ring);
             // Pins fade in one after another from 1.7s, 0.09s apart.
             var fade = Ease((t - 1.7 - i * 0.09) / 0.4);
-            // Each pin glows as the comet passes it on the second pass: 0.75s in, then every
-            // 0.45s, a quarter-turn at 180°/s.
-            var glow = Glow(held - (0.75 + i * 0.45));
+            // Each pin glows as the comet passes it on the second pass: 0.6s in, then every
+            // 0.5s, a quarter-turn at 180°/s.
+            var glow = Glow(held - (0.6 + i * 0.5));
             dc.PushOpacity(fade);
             if (glow > 0.01)
             {
