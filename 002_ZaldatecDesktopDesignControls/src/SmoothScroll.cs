@@ -118,8 +118,9 @@ public static class SmoothScroll
     // any vertical scroll brings the scrollbar in
     private static void OnScrollChanged(object sender, ScrollChangedEventArgs e)
     {
-        // Horizontal-only changes leave the bar alone.
-        if (sender is ScrollViewer viewer &&
+        // Horizontal-only changes, and those bubbling up from a nested scroller, leave the bar
+        // alone.
+        if (sender is ScrollViewer viewer && e.OriginalSource == viewer &&
             viewer.GetValue(StateProperty) is State state &&
             e.VerticalChange != 0)
             Show(state);
