@@ -55,11 +55,11 @@ public sealed class Sparkline : FrameworkElement
     {
         Sparkline s = (Sparkline)d;
         if (e.OldValue is INotifyCollectionChanged oldSeries)
-            oldSeries.CollectionChanged -= s.OnCollectionChanged;
+            CollectionChangedEventManager.RemoveHandler(oldSeries, s.OnCollectionChanged);
         // Unhooks the old series before hooking the new one, so a replaced list no longer redraws
-        // this chart.
+        // this chart; the weak hook lets a list that outlives the chart not keep it alive.
         if (e.NewValue is INotifyCollectionChanged newSeries)
-            newSeries.CollectionChanged += s.OnCollectionChanged;
+            CollectionChangedEventManager.AddHandler(newSeries, s.OnCollectionChanged);
     }
 
     private void OnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) => InvalidateVisual();
