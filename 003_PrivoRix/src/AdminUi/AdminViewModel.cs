@@ -211,6 +211,8 @@ public sealed partial class AdminViewModel : ObservableObject
         ProtectedGuilds.Clear();
         OtherGuilds.Clear();
         Selected = null;
+        // A server load still in flight is dropped by the generation, so its flag is cleared here.
+        ServerLoading = false;
         ForgetSupport();
         GuildsReady = false;
         GuildFilter = "";
@@ -552,8 +554,10 @@ public sealed partial class AdminViewModel : ObservableObject
         GuildsLoading = true;
         Error = null;
         var result = await _client.GuildsAsync();
-        if (gen != _generation) return;
+        // Cleared before the generation check, so a list dropped by a server switch or a sign-out
+        // does not leave the loading views on.
         GuildsLoading = false;
+        if (gen != _generation) return;
         // Sem rede a lista mostrada fica como está: nunca se sabe o que aconteceu com os servidores.
         if (result.Value is not { } cards) { Error = result.Error; return; }
         // Set only after a successful load. Before this, an empty list does not count as "no
