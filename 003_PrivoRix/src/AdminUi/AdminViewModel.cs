@@ -317,7 +317,7 @@ public sealed partial class AdminViewModel : ObservableObject
         // list.
         ReviewState.Count = Review.Count;
         if (History.FirstOrDefault(h => h.Item.Id == row.Item.Id) is { } inHistory)
-            History[History.IndexOf(inHistory)] = new VerificationRow(done);
+            History[History.IndexOf(inHistory)] = new VerificationRow(done) { DayText = inHistory.DayText };
         Toast?.Invoke(approve ? "Aprovado: o cargo vai em instantes" : "Recusado");
         // Not awaited. The counters catch up on their own.
         RefreshCountsAsync();
