@@ -986,8 +986,10 @@ public sealed partial class AdminViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(HasConversation))]
     private async Task CloseConversationAsync()
     {
+        // Taken before the question, so the refresh cannot swap the conversation that is closed.
+        var conversation = SupportSelected!;
         if (!await AskAsync("Encerrar este atendimento?", "Se a pessoa escrever de novo, a conversa reabre.", "Encerrar", false)) return;
-        var result = await _client.SupportCloseAsync(SupportSelected!.Id);
+        var result = await _client.SupportCloseAsync(conversation.Id);
         if (result.Value is null) SupportError = result.Error;
         // Refreshes even after a failed close, so the inbox shows the server's state.
         await RefreshSupportAsync();
