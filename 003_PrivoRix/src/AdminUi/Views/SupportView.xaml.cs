@@ -8,16 +8,20 @@ namespace PrivoRix.AdminUi.Views;
 /// </summary>
 public partial class SupportView : System.Windows.Controls.UserControl
 {
+    private NotifyCollectionChangedEventHandler? _follow;
+
     public SupportView()
     {
         InitializeComponent();
         DataContextChanged += (_, e) =>
         {
-            // Subscribes only to the new view model and never detaches, so an old one keeps
-            // raising into this view.
+            // Detaches from the old view model before subscribing to the new one, so only the
+            // current one scrolls this view.
+            if (e.OldValue is AdminViewModel old && _follow is not null)
+                ((INotifyCollectionChanged)old.SupportLines).CollectionChanged -= _follow;
             if (e.NewValue is AdminViewModel vm)
             {
-                ((INotifyCollectionChanged)vm.SupportLines).CollectionChanged += (_, _) =>
+                ((INotifyCollectionChanged)vm.SupportLines).CollectionChanged += _follow = (_, _) =>
                 {
                     // Follows new lines only if the user is within 80 pixels of the bottom,
                     // leaving a reader scrolled further up in place; a cleared list always
