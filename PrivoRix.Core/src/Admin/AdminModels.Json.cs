@@ -46,10 +46,10 @@ public sealed record PresetInfo(string Id, string Name, string Text, IReadOnlyLi
     ];
 }
 
-// ---- Suporte (§50.2, admin da comunidade) -------------------------
+// ---- Suporte (admin da comunidade) -------------------------------
 
 /// <summary>
-/// Resumo dos tickets (<c>GET /v1/admin/webhooks/{id}/support/pending</c>): a contagem de tickets
+/// Resumo dos tickets (<c>GET v1/support/pending</c>): a contagem de tickets
 /// aguardando resposta.
 /// </summary>
 public sealed record SupportPending(int Waiting);

@@ -1,7 +1,7 @@
 namespace PrivoRix.AdminUi;
 
 /// <summary>
-/// Seções do painel (V04)
+/// Seções do painel
 /// </summary>
 public enum AdminTab
 {
