@@ -52,9 +52,9 @@ public partial class App : Application
             AutoStart.ApplyDefault();
             AutoStart.Refresh();
         }
-        var http = new System.Net.Http.HttpClient(new System.Net.Http.SocketsHttpHandler
+        var http = new HttpClient(new SocketsHttpHandler
         {
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = DecompressionMethods.All,
             ConnectTimeout = TimeSpan.FromSeconds(10),
             AllowAutoRedirect = false,
         });
@@ -401,17 +401,17 @@ public sealed class LiveStore : ILiveStore
     /// <summary>
     /// The file name includes the session scope, so each scope keeps its own list.
     /// </summary>
-    private static string File => Path.Combine(AppPaths.Data, "ao-vivo" + AdminUi.SessionStore.Scope + ".bin");
+    private static string StoreFile => Path.Combine(AppPaths.Data, "ao-vivo" + AdminUi.SessionStore.Scope + ".bin");
 
     public IReadOnlyList<LiveEntry> Load()
     {
         try
         {
-            if (!System.IO.File.Exists(File)) return [];
+            if (!File.Exists(StoreFile)) return [];
             // A missing, unreadable, tampered or malformed file yields an empty list instead of an
             // error.
             return JsonSerializer.Deserialize<List<LiveEntry>>(
-                       ProtectedData.Unprotect(System.IO.File.ReadAllBytes(File), Entropy, DataProtectionScope.CurrentUser)) ?? [];
+                       ProtectedData.Unprotect(File.ReadAllBytes(StoreFile), Entropy, DataProtectionScope.CurrentUser)) ?? [];
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
                                    or CryptographicException or JsonException) { return []; }
@@ -424,11 +424,11 @@ public sealed class LiveStore : ILiveStore
             Directory.CreateDirectory(AppPaths.Data);
             // Writing to a temporary file and then moving it over the old one means a crash
             // mid-write leaves the previous file whole.
-            var path = File + ".tmp";
-            System.IO.File.WriteAllBytes(path, ProtectedData.Protect(
+            var path = StoreFile + ".tmp";
+            File.WriteAllBytes(path, ProtectedData.Protect(
                 JsonSerializer.SerializeToUtf8Bytes<IReadOnlyList<LiveEntry>>(entries),
                 Entropy, DataProtectionScope.CurrentUser));
-            System.IO.File.Move(path, File, overwrite: true);
+            File.Move(path, StoreFile, overwrite: true);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
                                    or CryptographicException) { }

@@ -19,8 +19,8 @@ public static class SessionStore
     /// Scope goes into the file name, so each user key gets its own session file; an empty Scope
     /// gives the plain name shared by every caller without one.
     /// </summary>
-    private static string File => Path.Combine(AppPaths.Data, $"painel{Scope}.bin");
-    private static string Revocations => Path.Combine(AppPaths.Data, $"revogar{Scope}.bin");
+    private static string SessionFile => Path.Combine(AppPaths.Data, $"painel{Scope}.bin");
+    private static string RevocationFile => Path.Combine(AppPaths.Data, $"revogar{Scope}.bin");
 
     /// <summary>
     /// Protect and Unprotect must pass the same entropy, or every existing session and queue file
@@ -48,20 +48,20 @@ public static class SessionStore
     /// Returns null when there is no file, or when it cannot be read, decrypted or parsed, so any
     /// failure leads back to sign-in.
     /// </summary>
-    public static PrivoRix.Admin.AgentSession? Load()
+    public static AgentSession? Load()
     {
         try
         {
-            if (!System.IO.File.Exists(PrivoRix.AdminUi.SessionStore.File))
+            if (!File.Exists(SessionFile))
             {
                 return default;
             }
 
-            byte[] protectedData = System.IO.File.ReadAllBytes(PrivoRix.AdminUi.SessionStore.File);
+            byte[] protectedData = File.ReadAllBytes(SessionFile);
             // DPAPI bound to the current user: another Windows account, or this account on another
             // machine, gets a CryptographicException here.
-            byte[] raw = ProtectedData.Unprotect(protectedData, PrivoRix.AdminUi.SessionStore.Entropy, DataProtectionScope.CurrentUser);
-            return JsonSerializer.Deserialize<PrivoRix.Admin.AgentSession>(raw);
+            byte[] raw = ProtectedData.Unprotect(protectedData, Entropy, DataProtectionScope.CurrentUser);
+            return JsonSerializer.Deserialize<AgentSession>(raw);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException or JsonException)
         {
@@ -73,17 +73,17 @@ public static class SessionStore
     /// <summary>
     /// Failures are swallowed, so a caller cannot tell whether the session was stored.
     /// </summary>
-    public static void Save(PrivoRix.Admin.AgentSession session)
+    public static void Save(AgentSession session)
     {
         try
         {
             Directory.CreateDirectory(AppPaths.Data);
             byte[] raw = JsonSerializer.SerializeToUtf8Bytes(session);
             byte[] protectedData = ProtectedData.Protect(
-                raw, PrivoRix.AdminUi.SessionStore.Entropy, DataProtectionScope.CurrentUser);
+                raw, Entropy, DataProtectionScope.CurrentUser);
             // Written in place, unlike the revocation queue; an interrupted write leaves a file
             // that Load treats as absent.
-            System.IO.File.WriteAllBytes(PrivoRix.AdminUi.SessionStore.File, protectedData);
+            File.WriteAllBytes(SessionFile, protectedData);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException)
         {
@@ -93,7 +93,7 @@ public static class SessionStore
 
     public static void Clear()
     {
-        try { System.IO.File.Delete(PrivoRix.AdminUi.SessionStore.File); }
+        try { File.Delete(SessionFile); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
@@ -128,14 +128,14 @@ public static class SessionStore
     {
         try
         {
-            if (!System.IO.File.Exists(Revocations)) { return []; }
-            byte[] protectedData = System.IO.File.ReadAllBytes(Revocations);
+            if (!File.Exists(RevocationFile)) { return []; }
+            byte[] protectedData = File.ReadAllBytes(RevocationFile);
             byte[] raw = ProtectedData.Unprotect(
-                protectedData, PrivoRix.AdminUi.SessionStore.Entropy, DataProtectionScope.CurrentUser);
+                protectedData, Entropy, DataProtectionScope.CurrentUser);
             var all = JsonSerializer.Deserialize<List<Revocation>>(raw) ?? [];
             // Example: with a 31-day life, an entry queued 32 days ago is older than the limit and
             // is dropped.
-            var limit = DateTimeOffset.UtcNow - PrivoRix.AdminUi.SessionStore.RevocationLife;
+            var limit = DateTimeOffset.UtcNow - RevocationLife;
             return [.. all.Where(r => r.At > limit)];
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException or JsonException)
@@ -151,17 +151,17 @@ public static class SessionStore
         {
             // An empty queue deletes the file instead of storing an empty list; deleting a missing
             // file does not throw.
-            if (list.Count == 0) { System.IO.File.Delete(Revocations); return true; }
+            if (list.Count == 0) { File.Delete(RevocationFile); return true; }
             Directory.CreateDirectory(AppPaths.Data);
             byte[] raw = JsonSerializer.SerializeToUtf8Bytes(list);
             byte[] protectedData = ProtectedData.Protect(
-                raw, PrivoRix.AdminUi.SessionStore.Entropy, DataProtectionScope.CurrentUser);
+                raw, Entropy, DataProtectionScope.CurrentUser);
             // Do lado, para um `File.WriteAllBytes` interrompido não deixar a fila ilegível
-            var tmp = $"{Revocations}.{Guid.NewGuid():N}.tmp";
-            System.IO.File.WriteAllBytes(tmp, protectedData);
+            var tmp = $"{RevocationFile}.{Guid.NewGuid():N}.tmp";
+            File.WriteAllBytes(tmp, protectedData);
             // The replace happens only after the temporary file is fully written, so readers see
             // either the old queue or the new one.
-            System.IO.File.Move(tmp, Revocations, overwrite: true);
+            File.Move(tmp, RevocationFile, overwrite: true);
             return true;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException)
