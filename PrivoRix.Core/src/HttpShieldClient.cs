@@ -13,8 +13,8 @@ namespace PrivoRix;
 /// <summary>Conversa com o servidor do Zaldatec Shield.</summary>
 public sealed class HttpShieldClient(HttpClient http) : IShieldClient
 {
-    private static readonly TimeSpan Timeout = System.TimeSpan.FromSeconds(20);
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web);
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private const string Offline = "Sem conexão com o Zaldatec Shield agora. Confira a internet e tente de novo.";
     private const int MaxBody = 65536;
     private sealed record Problem(string Detail);

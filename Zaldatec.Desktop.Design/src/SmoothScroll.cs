@@ -241,7 +241,7 @@ public static class SmoothScroll
             // external-scroll check.
             Last = default;
             Sent = null;
-            System.Windows.Media.CompositionTarget.Rendering += Rendering;
+            CompositionTarget.Rendering += Rendering;
         }
 
         public void Stop()
@@ -250,7 +250,7 @@ public static class SmoothScroll
                 return;
 
             Running = false;
-            System.Windows.Media.CompositionTarget.Rendering -= Rendering;
+            CompositionTarget.Rendering -= Rendering;
         }
     }
 
