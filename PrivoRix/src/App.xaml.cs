@@ -78,7 +78,7 @@ public partial class App : Application
         _window = window;
         _model = model;
         var admin = new AdminUi.AdminViewModel(new Admin.AdminClient(http, local ?? Admin.AdminClient.DefaultApi),
-            local?.GetLeftPart(UriPartial.Authority) ?? "https://shield.example");
+            local?.GetLeftPart(UriPartial.Authority) ?? AdminUi.AdminViewModel.DefaultSite);
         _admin = admin;
         admin.GuildsLoaded += OnGuildsLoaded;
         admin.SignedInChanged += () =>
