@@ -92,14 +92,13 @@ public sealed class WindowsTpm : ITpmChip, IDisposable
     /// </summary>
     public byte[] StartSession(byte[] encryptedSalt, byte[] nonceCaller)
     {
-        const ushort tag = NoSessions, command = (ushort)CcStartAuthSession;
         var body = new List<byte>();
         body.AddRange(U32(EkHandle)); body.AddRange(U32(RhNull));
         body.AddRange(Sized(nonceCaller)); body.AddRange(Sized(encryptedSalt));
         body.Add(0); // HMAC session
         // Symmetric algorithm is null, so no parameter encryption; SHA-256 is the session hash.
         body.AddRange(U16(AlgNull)); body.AddRange(U16(AlgSha256));
-        var response = Submit(tag, command, body.ToArray());
+        var response = Submit(NoSessions, CcStartAuthSession, body.ToArray());
         // Response header is 10 bytes; the session handle follows it, then the size-prefixed nonce
         // at 14.
         _session = ReadU32(response, 10);
@@ -112,24 +111,23 @@ public sealed class WindowsTpm : ITpmChip, IDisposable
         session.AddRange(U32(_session)); session.AddRange(Sized(nonceCaller));
         session.Add(attributes); session.AddRange(Sized(hmac));
 
-        const ushort tag = Sessions, command = (ushort)CcGetRandom;
         // GetRandom takes no handles, so the authorization size comes straight after the header,
         // followed by a 16-bit request for 8 bytes.
         var parameters = U32((uint)session.Count).Concat(session).Concat([(byte)0, (byte)8]).ToArray();
-        var response = Submit(tag, command, parameters);
+        var response = Submit(Sessions, CcGetRandom, parameters);
 
         // With a sessions tag, a 32-bit parameter size follows the header, and the parameter area
         // spans that many bytes from offset 14.
-        var random = ReadU32(response, 10);
-        var randomBytes = ((ReadOnlySpan<byte>)response)[14..(14 + (int)random)].ToArray();
+        var randomSize = ReadU32(response, 10);
+        var randomBytes = response[14..(14 + (int)randomSize)];
         // The response session (nonce, attributes, HMAC) starts right after the parameter area.
-        var cursor = 14 + (int)random;
+        var cursor = 14 + (int)randomSize;
         var nonceSize = ReadU16(response, cursor);
-        var nonceTpm = ((ReadOnlySpan<byte>)response)[(cursor + 2)..(cursor + 2 + nonceSize)].ToArray();
+        var nonceTpm = response[(cursor + 2)..(cursor + 2 + nonceSize)];
         cursor += 2 + nonceSize;
         var attrs = response[cursor++];
         var hmacSize = ReadU16(response, cursor);
-        var responseHmac = ((ReadOnlySpan<byte>)response)[(cursor + 2)..(cursor + 2 + hmacSize)].ToArray();
+        var responseHmac = response[(cursor + 2)..(cursor + 2 + hmacSize)];
 
         return new TpmProof(
             Convert.ToBase64String(randomBytes),
