@@ -14,12 +14,12 @@ public sealed class TrayIcon : IDisposable
     /// menu.
     /// </summary>
     private readonly Action _panel, _verify, _quit;
-    private readonly Func<(string queue, int slots)> _who;
+    private readonly Func<(string account, int reviews)> _who;
     private readonly Updater _updater;
     private TaskbarIcon? _icon;
     private TrayMenu? _menu;
 
-    public TrayIcon(Action panel, Action verify, Action quit, Func<(string queue, int slots)> who, Updater updater)
+    public TrayIcon(Action panel, Action verify, Action quit, Func<(string account, int reviews)> who, Updater updater)
     {
         _panel = panel;
         _verify = verify;
@@ -53,7 +53,7 @@ public sealed class TrayIcon : IDisposable
         // Only one menu is kept open. The previous one is closed before a new one is built from
         // current state.
         _menu?.Close();
-        var (queue, slots) = _who();
+        var (account, reviews) = _who();
         // ToString(3) gives major.minor.build, such as "1.4.2". Without a version the label is
         // just "v".
         var version = typeof(TrayIcon).Assembly.GetName().Version?.ToString(3) ?? "";
@@ -80,7 +80,7 @@ public sealed class TrayIcon : IDisposable
             updateHint = "Só na versão instalada";
         }
         _menu = new TrayMenu(
-            new TrayMenuState("v" + version, queue, slots, AutoStart.IsEnabled, updateTitle, updateHint,
+            new TrayMenuState("v" + version, account, reviews, AutoStart.IsEnabled, updateTitle, updateHint,
                 _updater.Ready is not null, _updater.IsInstalled && !_updater.Checking),
             _panel, _verify,
             () => AutoStart.Set(!AutoStart.IsEnabled),
@@ -109,11 +109,11 @@ public sealed class TrayIcon : IDisposable
     public void Refresh()
     {
         if (_icon is null) return;
-        var (_, slots) = _who();
+        var (_, reviews) = _who();
         var parts = new List<string> { "PrivoRix" };
-        // With slots 2 and Ready "1.5.0", the tooltip reads "PrivoRix · 2 casos em revisão ·
+        // With reviews 2 and Ready "1.5.0", the tooltip reads "PrivoRix · 2 casos em revisão ·
         // atualização 1.5.0 pronta".
-        if (slots > 0) parts.Add(slots == 1 ? "1 caso em revisão" : $"{slots} casos em revisão");
+        if (reviews > 0) parts.Add(reviews == 1 ? "1 caso em revisão" : $"{reviews} casos em revisão");
         var ready = _updater.Ready;
         if (ready is not null) parts.Add("atualização " + ready + " pronta");
         _icon.ToolTipText = string.Join(" · ", parts);
