@@ -41,9 +41,7 @@ public sealed class LiveLink
     {
         lock (_gate)
         {
-            var list = new List<LiveState>();
-            list.AddRange(_store.Load().Select(e => new LiveState(e.GuildId, e.ServerName, false)));
-            return list.AsReadOnly();
+            return _store.Load().Select(e => new LiveState(e.GuildId, e.ServerName, false)).ToList().AsReadOnly();
         }
     }
 
@@ -90,8 +88,8 @@ public sealed class LiveLink
             // Entries added after the snapshot are kept untouched; sent entries the service did
             // not mention are dropped from the store.
             var current = _store.Load().Where(e => !sentTokens.Contains(e.Token) || valid.ContainsKey(e.Token)).ToList();
-            var kept = current.Select(e => valid.TryGetValue(e.Token, out var id)
-                ? e with { ServerName = SafeText.Clean(id.ServerName ?? "") is { Length: > 0 } name ? name : e.ServerName }
+            var kept = current.Select(e => valid.TryGetValue(e.Token, out var item)
+                ? e with { ServerName = SafeText.Clean(item.ServerName ?? "") is { Length: > 0 } name ? name : e.ServerName }
                 : e).ToList();
             _store.Save(kept);
             states.AddRange(kept.Select(e => new LiveState(e.GuildId, e.ServerName,
@@ -106,14 +104,10 @@ public sealed class LiveLink
         lock (_gate)
         {
             var all = _store.Load();
-            var dropped = new List<LiveEntry>();
-            dropped.AddRange(all.Where(e => e.GuildId == guildId));
-            stopping = dropped.AsReadOnly();
-            var kept = new List<LiveEntry>();
-            kept.AddRange(all.Where(e => e.GuildId != guildId));
+            stopping = all.Where(e => e.GuildId == guildId).ToList().AsReadOnly();
             // Entries are removed locally before the service is told, so a failed off request
             // still leaves them removed.
-            _store.Save(kept.AsReadOnly());
+            _store.Save(all.Where(e => e.GuildId != guildId).ToList().AsReadOnly());
         }
         if (stopping.Count > 0)
             await PostAsync<object>("v1/agent/live/off", stopping, ct).ConfigureAwait(false);

@@ -89,10 +89,8 @@ public sealed partial class VerificationRow : ObservableObject
     public VerificationRow(Verification item)
     {
         Item = item;
-        var checks = new List<CheckChip>();
         // Copied once at construction; the chips never follow later changes to item.Checks.
-        checks.AddRange(item.Checks.Select(c => new CheckChip(c.Label, c.Status, c.Detail)));
-        Checks = checks.AsReadOnly();
+        Checks = item.Checks.Select(c => new CheckChip(c.Label, c.Status, c.Detail)).ToList().AsReadOnly();
     }
 
     /// <summary>O registro do Admin, cru.</summary>
