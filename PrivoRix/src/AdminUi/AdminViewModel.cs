@@ -763,24 +763,24 @@ public sealed partial class AdminViewModel : ObservableObject
     {
         var facts = new List<SupportFact>();
         // Null or empty values are skipped, so the sheet lists only what is known.
-        static void add(string label, string? value, ref List<SupportFact> facts)
+        static void Add(string label, string? value, List<SupportFact> facts)
         { if (!string.IsNullOrEmpty(value)) facts.Add(new SupportFact(label, value)); }
 
-        add("ID do Discord", p.DiscordId, ref facts);
-        add("Conta no Shield desde", p.AccountSince?.ToLocalTime().ToString("dd/MM/yyyy"), ref facts);
-        add("Conta do Discord desde", p.DiscordSince?.ToLocalTime().ToString("dd/MM/yyyy"), ref facts);
-        if (p.TwoFactor is { } twoFactor) add("Duas etapas no Discord", twoFactor ? "Ligada" : "Desligada", ref facts);
+        Add("ID do Discord", p.DiscordId, facts);
+        Add("Conta no Shield desde", p.AccountSince?.ToLocalTime().ToString("dd/MM/yyyy"), facts);
+        Add("Conta do Discord desde", p.DiscordSince?.ToLocalTime().ToString("dd/MM/yyyy"), facts);
+        if (p.TwoFactor is { } twoFactor) Add("Duas etapas no Discord", twoFactor ? "Ligada" : "Desligada", facts);
         // A null DiscordId is a visitor without an account. The account counters are replaced by
         // that note.
         if (p.DiscordId is not null)
         {
-            add("Servidores ativados", p.Servers.ToString(), ref facts);
-            add("Atendimentos", p.Conversations.ToString(), ref facts);
+            Add("Servidores ativados", p.Servers.ToString(), facts);
+            Add("Atendimentos", p.Conversations.ToString(), facts);
         }
         else facts.Add(new SupportFact("Conta", "Sem conta: conversou sem entrar no site."));
-        add("Setor", sector, ref facts);
-        add("Abriu em", PageName(SafeText.Clean(p.Page, 200)), ref facts);
-        add("Começou em", p.StartedAt.ToLocalTime().ToString("dd/MM HH:mm"), ref facts);
+        Add("Setor", sector, facts);
+        Add("Abriu em", PageName(SafeText.Clean(p.Page, 200)), facts);
+        Add("Começou em", p.StartedAt.ToLocalTime().ToString("dd/MM HH:mm"), facts);
 
         var name = SafeText.Clean(p.Name, 100);
         return new SupportInfo(name is { Length: > 0 } ? name : "Visitante", p.AvatarUrl, p.Online,
@@ -900,14 +900,13 @@ public sealed partial class AdminViewModel : ObservableObject
         var keep = SupportSelected?.Id;
         var rows = list.Select(c =>
         {
-            var id = c.Id;
             var name = SafeText.Clean(c.Name, 100);
             var who = name is { Length: > 0 } ? name : "Visitante";
             var preview = SafeText.Clean(c.Preview, 120);
             var status = StatusText(c.Status);
             var urgent = c.Status == "waiting";
             var date = c.LastMessageAt.ToLocalTime().ToString("dd/MM HH:mm");
-            return new SupportRow(id, who, preview, status, urgent, date, c.AvatarUrl, c.Online, SafeText.Clean(c.SectorName, 60));
+            return new SupportRow(c.Id, who, preview, status, urgent, date, c.AvatarUrl, c.Online, SafeText.Clean(c.SectorName, 60));
         }).ToList(); // linha já na tela fica, só o que chegou ou saiu entra ou sai
         // Rows are compared by position and replaced only where they differ, so unchanged rows
         // stay on screen.
