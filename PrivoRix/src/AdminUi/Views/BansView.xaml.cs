@@ -5,7 +5,7 @@ namespace PrivoRix.AdminUi.Views;
 /// <summary>
 /// View for the 'Bans' panel. Code-behind is intentionally minimal.
 /// </summary>
-public partial class BansView : System.Windows.Controls.UserControl
+public partial class BansView : UserControl
 {
     public BansView()
     {

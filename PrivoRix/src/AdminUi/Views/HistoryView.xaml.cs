@@ -7,7 +7,7 @@ namespace PrivoRix.AdminUi.Views;
 /// View for the 'History' panel. Code-behind is intentionally minimal — the logic
 /// lives in <see cref="AdminViewModel"/>, its DataContext.
 /// </summary>
-public partial class HistoryView : System.Windows.Controls.UserControl
+public partial class HistoryView : UserControl
 {
     public HistoryView()
     {

@@ -5,7 +5,7 @@ namespace PrivoRix.AdminUi.Views;
 /// <summary>
 /// View for the 'Overview' panel. Code-behind is intentionally minimal.
 /// </summary>
-public partial class OverviewView : System.Windows.Controls.UserControl
+public partial class OverviewView : UserControl
 {
     public OverviewView()
     {

@@ -5,7 +5,7 @@ namespace PrivoRix.AdminUi.Views;
 /// <summary>
 /// View for the 'Review' panel. Code-behind is intentionally minimal.
 /// </summary>
-public partial class ReviewView : System.Windows.Controls.UserControl
+public partial class ReviewView : UserControl
 {
     public ReviewView()
     {

@@ -5,7 +5,7 @@ namespace PrivoRix.AdminUi.Views;
 /// <summary>
 /// View for the 'Rules' panel. Code-behind is intentionally minimal.
 /// </summary>
-public partial class RulesView : System.Windows.Controls.UserControl
+public partial class RulesView : UserControl
 {
     public RulesView()
     {

@@ -6,7 +6,7 @@ namespace PrivoRix.AdminUi.Views;
 /// <summary>
 /// Rolagem acompanhando a conversa.
 /// </summary>
-public partial class SupportView : System.Windows.Controls.UserControl
+public partial class SupportView : UserControl
 {
     private NotifyCollectionChangedEventHandler? _follow;
 
